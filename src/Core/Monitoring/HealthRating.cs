@@ -1,0 +1,3 @@
+namespace Metric.Core.Monitoring;
+
+public enum HealthRating { Excellent, Good, Fair, Poor }

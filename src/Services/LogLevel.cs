@@ -1,0 +1,5 @@
+using System.Collections.Concurrent;
+
+namespace Metric.Services;
+
+public enum LogLevel { Debug, Info, Warn, Error }
