@@ -80,7 +80,7 @@ public sealed class MetricItemViewModel : ObservableObject
 
         // A reading that carries text, or a metric with a Text unit, is shown
         // verbatim and skips the rolling-number tween in Tick.
-        _textLike = value.Text != null || _type.Unit() == MetricUnit.Text;
+        _textLike = value.Display != null || _type.Unit() == MetricUnit.Text;
         if (_textLike)
         {
             ValueText = value.Format();
