@@ -50,7 +50,8 @@ public static class Log
 
         var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{level,-5}] {message}";
         if (string.IsNullOrEmpty(s_path) || s_queue.IsAddingCompleted) return;
-        s_queue.TryAdd(line);
+        try { s_queue.TryAdd(line); }
+        catch (InvalidOperationException) { } // Shutdown completed adding after the check above.
     }
 
     private static Thread StartWorker()

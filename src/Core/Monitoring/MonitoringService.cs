@@ -46,6 +46,7 @@ public sealed class MonitoringService : IDisposable
     {
         _enabled = enabled;
         _interval = TimeSpan.FromMilliseconds(Math.Clamp(intervalMs, 200, 10_000));
+        _providers.Clear();
         _providers.AddRange([_hardware, _system, _network, _storage, _battery]);
 
         try { _hardware.Initialize(HardwareInfo.Empty); }
@@ -63,6 +64,7 @@ public sealed class MonitoringService : IDisposable
             _history[m] = new MetricHistory(Math.Clamp(historyLength, 16, 600));
 
         _lastTicks = Stopwatch.GetTimestamp();
+        _timer?.Dispose();
         _timer = new System.Threading.Timer(Tick, null, _interval, _interval);
         Log.Info($"Monitoring started at {_interval.TotalMilliseconds:0} ms interval, {enabled.Count} metrics.");
     }

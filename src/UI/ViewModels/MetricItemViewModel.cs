@@ -70,7 +70,7 @@ public sealed class MetricItemViewModel : ObservableObject
         {
             ValueText = "—";
             _targetFraction = 0;
-            if (!animate) { _fraction = 0; Fraction = 0; }
+            Fraction = 0;
             return;
         }
 
@@ -89,8 +89,7 @@ public sealed class MetricItemViewModel : ObservableObject
         else if (!animate)
         {
             _displayValue = _targetValue;
-            _fraction = _targetFraction;
-            Fraction = _fraction;
+            Fraction = _targetFraction;
             ValueText = value.Format();
         }
 
@@ -122,14 +121,12 @@ public sealed class MetricItemViewModel : ObservableObject
 
         if (Math.Abs(_targetFraction - _fraction) > 0.001)
         {
-            _fraction += (_targetFraction - _fraction) * k;
-            Fraction = _fraction;
+            Fraction = _fraction + (_targetFraction - _fraction) * k;
             moving = true;
         }
         else if (_fraction != _targetFraction)
         {
-            _fraction = _targetFraction;
-            Fraction = _fraction;
+            Fraction = _targetFraction;
         }
 
         ValueText = new MetricValue(_type, _displayValue, null, true).Format();

@@ -44,10 +44,12 @@ namespace Metric.UI.Windows
             BindHeader();
 
             _shell.SnapshotApplied += OnSnapshot;
-            _theme.ThemeChanged += t => { if (IsLoaded) { WindowEffects.Apply(this, t); } };
+            _theme.ThemeChanged += OnThemeChanged;
             Loaded += (_, _) => { Metric.Interop.WindowEffects.Apply(this, _theme.Current); BuildRows(); OnSnapshot(); };
             Deactivated += (_, _) => Hide(); // hide on focus loss
         }
+
+        private void OnThemeChanged(ColorTheme theme) { if (IsLoaded) { WindowEffects.Apply(this, theme); } }
 
         private void BindHeader()
         {
@@ -255,6 +257,7 @@ namespace Metric.UI.Windows
         protected override void OnClosed(System.EventArgs e)
         {
             _shell.SnapshotApplied -= OnSnapshot;
+            _theme.ThemeChanged -= OnThemeChanged;
             base.OnClosed(e);
         }
     }

@@ -46,8 +46,16 @@ public partial class SettingsWindow : Window
         NavList.SelectionChanged += (_, _) => RenderPage();
 
         // Re-apply the window effects when the theme changes while this window is open.
-        _theme.ThemeChanged += t => { if (IsLoaded) WindowEffects.Apply(this, t); };
+        _theme.ThemeChanged += OnThemeChanged;
         Loaded += (_, _) => { WindowEffects.Apply(this, _theme.Current); RenderPage(); };
+    }
+
+    private void OnThemeChanged(ColorTheme theme) { if (IsLoaded) WindowEffects.Apply(this, theme); }
+
+    protected override void OnClosed(EventArgs e)
+    {
+        _theme.ThemeChanged -= OnThemeChanged;
+        base.OnClosed(e);
     }
 
     // ---- Edit + persist ----------------------------------------------------

@@ -50,7 +50,7 @@ public partial class TaskbarWidget : Window
         // startup or hot-reload.
         Opacity = 0;
 
-        _shell.TaskbarItems.CollectionChanged += (_, _) => RebuildBadges();
+        _shell.TaskbarItems.CollectionChanged += OnTaskbarItemsChanged;
         _shell.SnapshotApplied += OnSnapshotApplied;
 
         // Near-transparent background keeps the whole strip hit-testable.
@@ -123,6 +123,8 @@ public partial class TaskbarWidget : Window
     // ---------------------------------------------------------------------
 
     private readonly List<MetricBadge> _badges = new();
+
+    private void OnTaskbarItemsChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e) => RebuildBadges();
 
     private void RebuildBadges()
     {
@@ -460,6 +462,7 @@ public partial class TaskbarWidget : Window
         _repositionTimer.Stop();
         _animTimer.Stop();
         _shell.SnapshotApplied -= OnSnapshotApplied;
+        _shell.TaskbarItems.CollectionChanged -= OnTaskbarItemsChanged;
         base.OnClosed(e);
     }
 }

@@ -42,7 +42,8 @@ public sealed class BatteryProvider : IMetricProvider
         if (requested.Contains(MetricType.BatteryStatus))
         {
             bool ac = power.PowerLineStatus == PowerLineStatus.Online;
-            string label = ac ? "Charging" : "On Battery";
+            bool charging = power.BatteryChargeStatus.HasFlag(BatteryChargeStatus.Charging);
+            string label = charging ? "Charging" : ac ? "Plugged In" : "On Battery";
             output[MetricType.BatteryStatus] = new MetricValue(MetricType.BatteryStatus, ac ? 1 : 0, label);
         }
 

@@ -27,6 +27,7 @@ public sealed class NetworkProvider : IMetricProvider
     private long _lastRx;
     private long _lastTx;
     private bool _primed;
+    private string _adapterSet = string.Empty;
 
     private readonly Ping _ping = new();
     private string _pingHost = "1.1.1.1";
@@ -49,6 +50,7 @@ public sealed class NetworkProvider : IMetricProvider
     private void SampleThroughput(IReadOnlySet<MetricType> requested, TimeSpan interval, IDictionary<MetricType, MetricValue> output)
     {
         long rx = 0, tx = 0;
+        string adapterSet = string.Empty;
 
         try
         {
@@ -63,6 +65,7 @@ public sealed class NetworkProvider : IMetricProvider
             foreach (var nic in adapters)
             {
                 var stats = nic.GetIPStatistics();
+                adapterSet += nic.Id + ";";
                 rx += stats.BytesReceived;
                 tx += stats.BytesSent;
             }
@@ -76,7 +79,8 @@ public sealed class NetworkProvider : IMetricProvider
         }
 
         double seconds = Math.Max(interval.TotalSeconds, 0.001);
-        if (_primed)
+        // Another set of adapters (one came up, or the preferred one was switched) starts a new baseline.
+        if (_primed && adapterSet == _adapterSet)
         {
             // Link counters are monotonic; a negative delta means the adapter set
             // changed mid-flight (cable, wake from sleep) — clamp rather than spike.
@@ -90,7 +94,7 @@ public sealed class NetworkProvider : IMetricProvider
         }
         else
         {
-            // First sample only establishes the baseline.
+            // The first sample on an adapter set only establishes the baseline.
             if (requested.Contains(MetricType.NetworkDown))
                 output[MetricType.NetworkDown] = new MetricValue(MetricType.NetworkDown, 0, Available: true);
             if (requested.Contains(MetricType.NetworkUp))
@@ -99,6 +103,7 @@ public sealed class NetworkProvider : IMetricProvider
 
         _lastRx = rx;
         _lastTx = tx;
+        _adapterSet = adapterSet;
         _primed = true;
     }
 
