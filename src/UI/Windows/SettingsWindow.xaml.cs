@@ -105,7 +105,7 @@ public partial class SettingsWindow : Window
         // snaps back to where a first-time user lands. Confirmed first since it can't be undone.
         page.Children.Add(GroupCard("Reset",
             CardNote("Restore every setting — position, size, layout, scale, metrics, fonts and icons — to a fresh install. Applies instantly; no restart needed."),
-            LeftButtons(GhostBtn2("Reset to defaults", ResetDefaults))));
+            LeftButtons(GhostActionBtn("Reset to defaults", ResetDefaults))));
 
         return page;
     }
@@ -343,7 +343,7 @@ public partial class SettingsWindow : Window
             SliderRow("Cooldown (seconds)", "Minimum time between repeat alerts.", 10, 600,
                 () => S.Notifications.CooldownSeconds, v => { S.Notifications.CooldownSeconds = (int)v; Commit(); }, "0")));
         page.Children.Add(GroupCard("Data",
-            LeftButtons(GhostBtn2("Open settings folder", () => OpenFolder(_settings.Directory))),
+            LeftButtons(GhostActionBtn("Open settings folder", () => OpenFolder(_settings.Directory))),
             CardNote($"Metric v{typeof(App).Assembly.GetName().Version}\nSettings stored in {_settings.Directory}")));
         return page;
     }
@@ -458,7 +458,7 @@ public partial class SettingsWindow : Window
         return b;
     }
 
-    private Button GhostBtn2(string content, Action onClick)
+    private Button GhostActionBtn(string content, Action onClick)
     {
         var b = new Button { Content = content, Style = (Style)FindResource("GhostButton"), Margin = new Thickness(0, 0, 8, 0) };
         b.Click += (_, _) => onClick();
