@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-
 namespace Metric.Services;
 
 public enum LogLevel { Debug, Info, Warn, Error }

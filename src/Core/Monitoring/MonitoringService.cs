@@ -3,6 +3,7 @@ using System.Management;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Metric.Core.Monitoring.Providers;
+using Metric.Interop;
 using Metric.Services;
 
 namespace Metric.Core.Monitoring;
@@ -145,8 +146,8 @@ public sealed class MonitoringService : IDisposable
 
         // RAM: total physical memory.
         double ramBytes = 0;
-        var ms = new Metric.Interop.NativeMethods.MEMORYSTATUSEX { dwLength = (uint)Marshal.SizeOf<Metric.Interop.NativeMethods.MEMORYSTATUSEX>() };
-        if (Metric.Interop.NativeMethods.GlobalMemoryStatusEx(ref ms)) ramBytes = ms.ullTotalPhys;
+        var ms = new NativeMethods.MEMORYSTATUSEX { dwLength = (uint)Marshal.SizeOf<NativeMethods.MEMORYSTATUSEX>() };
+        if (NativeMethods.GlobalMemoryStatusEx(ref ms)) ramBytes = ms.ullTotalPhys;
 
         var power = SystemInformation.PowerStatus;
         bool battery = !power.BatteryChargeStatus.HasFlag(BatteryChargeStatus.NoSystemBattery);

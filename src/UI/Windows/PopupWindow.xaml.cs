@@ -28,7 +28,7 @@ namespace Metric.UI.Windows
         private const double DefaultWidth = 400d;
         private const double DefaultHeight = 560d;
         private readonly List<(MetricItemViewModel Row, Sparkline? Spark)> _rows = new List<(MetricItemViewModel, Sparkline?)>();
-        private readonly List<Metric.UI.Controls.ProgressPill> _coreBars = new List<Metric.UI.Controls.ProgressPill>();
+        private readonly List<ProgressPill> _coreBars = new List<ProgressPill>();
 
         public PopupWindow(ShellViewModel shell, SettingsService settings, ThemeService theme, MonitoringService monitor)
         {
@@ -45,7 +45,7 @@ namespace Metric.UI.Windows
 
             _shell.SnapshotApplied += OnSnapshot;
             _theme.ThemeChanged += OnThemeChanged;
-            Loaded += (_, _) => { Metric.Interop.WindowEffects.Apply(this, _theme.Current); BuildRows(); OnSnapshot(); };
+            Loaded += (_, _) => { WindowEffects.Apply(this, _theme.Current); BuildRows(); OnSnapshot(); };
             Deactivated += (_, _) => Hide(); // hide on focus loss
         }
 
@@ -93,10 +93,10 @@ namespace Metric.UI.Windows
 
             var track = (Brush)FindResource("Metric.Track");
             var accent = (Brush)FindResource("Metric.Accent");
-            var grid = new System.Windows.Controls.Primitives.UniformGrid { Columns = 4, Margin = new Thickness(2, 0, 2, 4) };
+            var grid = new UniformGrid { Columns = 4, Margin = new Thickness(2, 0, 2, 4) };
             for (int i = 0; i < snap.PerCoreUsage.Count; i++)
             {
-                var pill = new Metric.UI.Controls.ProgressPill { Height = 6, Margin = new Thickness(3, 4, 3, 4), Fill = accent, Track = track };
+                var pill = new ProgressPill { Height = 6, Margin = new Thickness(3, 4, 3, 4), Fill = accent, Track = track };
                 _coreBars.Add(pill); grid.Children.Add(pill);
             }
             MetricList.Children.Add(grid);
@@ -116,12 +116,12 @@ namespace Metric.UI.Windows
             left.Children.Add(new TextBlock { Text = vm.FullName, FontSize = 12.5 });
             if (vm.Type.Unit() == MetricUnit.Percent)
             {
-                var bar = new Metric.UI.Controls.ProgressPill
+                var bar = new ProgressPill
                 {
                     Height = 5, Margin = new Thickness(0, 7, 14, 0), HorizontalAlignment = HorizontalAlignment.Stretch, Track = track,
                 };
-                bar.SetBinding(Metric.UI.Controls.ProgressPill.FractionProperty, new System.Windows.Data.Binding(nameof(MetricItemViewModel.Fraction)) { Source = vm });
-                bar.SetBinding(Metric.UI.Controls.ProgressPill.FillProperty, new System.Windows.Data.Binding(nameof(MetricItemViewModel.Brush)) { Source = vm });
+                bar.SetBinding(ProgressPill.FractionProperty, new System.Windows.Data.Binding(nameof(MetricItemViewModel.Fraction)) { Source = vm });
+                bar.SetBinding(ProgressPill.FillProperty, new System.Windows.Data.Binding(nameof(MetricItemViewModel.Brush)) { Source = vm });
                 left.Children.Add(bar);
             }
             Grid.SetColumn(left, 0);
@@ -184,7 +184,7 @@ namespace Metric.UI.Windows
             {
                 for (int i = 0; i < _coreBars.Count && i < cores.Count; i++)
                 {
-                    _coreBars[i].Fraction = (System.Math.Clamp(cores[i] / 100.0, 0, 1));
+                    _coreBars[i].Fraction = System.Math.Clamp(cores[i] / 100.0, 0, 1);
                 }
             }
 
@@ -202,7 +202,7 @@ namespace Metric.UI.Windows
             ScoreGauge.Fraction = System.Math.Clamp(_shell.PerformanceScore / 100.0, 0, 1);
             StatusDot.Fill = brush;
 
-            if (StatusGlow != null && brush is System.Windows.Media.SolidColorBrush solid)
+            if (StatusGlow != null && brush is SolidColorBrush solid)
             {
                 StatusGlow.Color = solid.Color;
             }
@@ -249,9 +249,9 @@ namespace Metric.UI.Windows
             if (!_settings.Current.Appearance.EnableAnimations || Content is not FrameworkElement content) { return; }
             var duration = System.TimeSpan.FromMilliseconds(160 / System.Math.Max(0.25, _settings.Current.Appearance.AnimationSpeed));
             content.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0, 1, duration));
-            var rise = new System.Windows.Media.TranslateTransform(0, 10);
+            var rise = new TranslateTransform(0, 10);
             content.RenderTransform = rise;
-            rise.BeginAnimation(System.Windows.Media.TranslateTransform.YProperty, new DoubleAnimation(10, 0, duration) { EasingFunction = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut } });
+            rise.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(10, 0, duration) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
         }
 
         protected override void OnClosed(System.EventArgs e)
